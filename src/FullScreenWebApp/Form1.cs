@@ -591,6 +591,12 @@ namespace FullScreenWebApp
             {
                 e.Cancel = true;
                 this.Hide();
+                if (overlayForm != null && !overlayForm.IsDisposed)
+                {
+                    // Hidden with the display, as in ToggleVisibility, so it does not catch clicks
+                    // over other windows.
+                    overlayForm.Hide();
+                }
             }
             base.OnFormClosing(e);
         }
