@@ -396,7 +396,14 @@ namespace FullScreenWebApp
         /// </summary>
         private void UpdateScreenMenuItems()
         {
+            // The old items and the fonts made for them below are disposed, so rebuilding on every
+            // show does not pile up GDI objects; items without their own font use the menu's.
+            var oldItems = new ToolStripItem[screenMenu.Items.Count];
+            screenMenu.Items.CopyTo(oldItems, 0);
+            var oldFonts = Array.ConvertAll(oldItems, item => item.Font == screenMenu.Font ? null : item.Font);
             screenMenu.Items.Clear();
+            foreach (var item in oldItems) item.Dispose();
+            foreach (var font in oldFonts) font?.Dispose();
 
             // Добавляем пункты для всех доступных экранов
             for (int i = 0; i < Screen.AllScreens.Length; i++)
