@@ -258,7 +258,6 @@ namespace FullScreenWebApp
                 overlayForm.ControlBox = false;
                 overlayForm.Text = "";
                 overlayForm.StartPosition = FormStartPosition.Manual;
-                overlayForm.ShowInTaskbar = false;
 
                 // Устанавливаем размер и позицию overlay окна
                 overlayForm.Bounds = this.Bounds;
