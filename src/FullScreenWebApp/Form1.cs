@@ -286,7 +286,7 @@ namespace FullScreenWebApp
                 // Обработчик закрытия overlay
                 overlayForm.FormClosed += (s, e) =>
                 {
-                    if (this != null && !this.IsDisposed)
+                    if (!this.IsDisposed)
                     {
                         this.Close();
                     }
