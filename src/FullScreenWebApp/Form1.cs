@@ -62,7 +62,7 @@ namespace FullScreenWebApp
             // menu can first open.
             InitializeAutoCloseTimer(); // Инициализация таймера
 
-            // Обработчики событий для обновления positions
+            // Обработчики событий для обновления позиций
             this.ResizeEnd += (s, e) => UpdateOverlayPosition();
             // The overlay copies this form's bounds, so every move or resize is mirrored onto it.
             this.LocationChanged += (s, e) => UpdateOverlayPosition();
